@@ -92,7 +92,7 @@ namespace Tests {
         static Color Pixel(Card card, int x = 0, int y = 0) {
             using (Bitmap bm = new Bitmap(x + 2, y + 2)) {
                 using (Graphics gr = Graphics.FromImage(bm)) card.PaintTo(gr, Point.Empty);
-                return Color.FromArgb(bm.GetPixel(x, y).ToArgb() | unchecked((int)0xFF000000));
+                return bm.GetPixel(x, y);
             }
         }
 
