@@ -17,9 +17,8 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests {
-    // The notice is served on 127.0.0.1 by an HttpListener. Each test runs on its own thread with
-    // a Windows Forms synchronization context, pumps messages while it waits, and closes every
-    // message box, keeping its text in boxes.
+    // The notice is served on 127.0.0.1 by an HttpListener. Each test runs on the UI thread below,
+    // pumps messages while it waits, and closes every message box, keeping its text in boxes.
     public class UpdateTests : IDisposable {
         const string OFFER = "UPDATE\nVERSION 2.1.0.7\nURL http://127.0.0.1/app.zip\nNOTE Faster\nSIZE 100\n" +
                              "CHANGELOG\nCards move faster.\nENDCHANGELOG\nENDUPDATE\n";
