@@ -111,12 +111,13 @@ namespace org.daldelin.win.WizSolitaire.Utils {
             Suit = (CardSuit)reader.ReadByte();
             int size = reader.ReadInt32();
             if (size > 0) {
-                using (MemoryStream stream = new MemoryStream(reader.ReadBytes(size))) {
-                    try {
-                        image = Image.FromStream(stream);
-                    }
-                    catch {
-                    }
+                DisposeImage();
+                // The stream stays open: the image reads from it as long as it lives
+                MemoryStream stream = new MemoryStream(reader.ReadBytes(size));
+                try {
+                    image = Image.FromStream(stream);
+                }
+                catch {
                 }
             }
         }
@@ -175,11 +176,11 @@ namespace org.daldelin.win.WizSolitaire.Utils {
         // Loads the card from the 'big' RKP
         internal void LoadFromBigRkp(BinaryReader reader, Size cardSize, int depth) {
             int size = reader.ReadInt32();
-            using (MemoryStream stream = new MemoryStream(reader.ReadBytes(size))) {
-                DisposeImage();
-                stream.Position = 0;
-                image = Image.FromStream(stream);
-            }
+            // The stream stays open: the image reads from it as long as it lives
+            MemoryStream stream = new MemoryStream(reader.ReadBytes(size));
+            DisposeImage();
+            stream.Position = 0;
+            image = Image.FromStream(stream);
         }
 
 
@@ -346,6 +347,7 @@ namespace org.daldelin.win.WizSolitaire.Utils {
 
                     // Initialize placeholders
                     for(int i = 0; i < PLACEHOLDERS_NUM; i++) {
+                        Placeholders[i].Dispose();
                         Placeholders[i] = new Card();
                     }
 
@@ -563,6 +565,7 @@ namespace org.daldelin.win.WizSolitaire.Utils {
                 byte[] palette = reader.ReadBytes(paletteSize);
                 dummy.LoadFromReko(reader, CardSize, depth, modeID, palette);
                 dummy.LoadFromReko(reader, CardSize, depth, modeID, palette);
+                dummy.Dispose();
                 Back.LoadFromReko(reader, CardSize, depth, modeID, palette);
                 for (int idx = 0; idx < CARDS_NUM; idx++) {
                     GetCardByValue(value, suits[suitIndex++]).LoadFromReko(reader, CardSize, depth, modeID, palette);
