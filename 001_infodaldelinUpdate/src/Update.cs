@@ -181,6 +181,10 @@ namespace info.daldelin.Update
             {
                 UpdateInfo info = new UpdateInfo();
 
+                // A download cancelled by CleanUp has nothing to show.
+                if (e.Cancelled)
+                    return;
+
                 // Rethrowing routes download errors to the single handler below.
                 if (e.Error != null)
                     throw e.Error;
