@@ -504,7 +504,7 @@ namespace org.daldelin.win.WizSolitaire.Utils {
                     }
                 }
                 if (count > CARDS_NUM) {
-                    for (int idx = 0; idx < 4; idx++) {
+                    for (int idx = 0; idx < PLACEHOLDERS_NUM; idx++) {
                         Placeholders[idx].LoadFromRkp(reader, CardSize, depth);
                     }
                 }
@@ -532,7 +532,7 @@ namespace org.daldelin.win.WizSolitaire.Utils {
                     }
                 }
                 if (count > 53) {
-                    for (int idx = 0; idx < 4; idx++) {
+                    for (int idx = 0; idx < PLACEHOLDERS_NUM; idx++) {
                         Placeholders[idx].LoadFromBigRkp(reader, CardSize, depth);
                     }
                 }
@@ -575,7 +575,7 @@ namespace org.daldelin.win.WizSolitaire.Utils {
                     }
                 }
                 if (count > 55) {
-                    for (int idx = 0; idx < 4; idx++) {
+                    for (int idx = 0; idx < PLACEHOLDERS_NUM; idx++) {
                         Placeholders[idx].LoadFromReko(reader, CardSize, depth, modeID, palette);
                     }
                 }
