@@ -370,7 +370,7 @@ namespace org.daldelin.win.WizSolitaire.Utils {
 
         private bool LoadWizDeck(FileStream stream) {
             using (BinaryReader reader = new BinaryReader(stream)) {
-                int offs = reader.ReadInt32();  // Deck offset
+                reader.ReadInt32();  // Deck offset
                 Back.Load(reader);
                 CardSize = new Size(Card.CARD_WIDTH, Card.CARD_HEIGHT);
                 foreach (Card card in Cards) {
